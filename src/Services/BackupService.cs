@@ -160,8 +160,8 @@ public static class BackupService
         var cls = p.ClassName ?? "";
         bool isDisplay = cls.Equals("Display", StringComparison.OrdinalIgnoreCase)
                          || cls.Equals("Monitor", StringComparison.OrdinalIgnoreCase);
-        // Display and Monitor classes are excluded only in scopes other than All and WithGraphics.
-        return scope == OfflinePackScope.WithGraphics || !isDisplay;
+        // Display and Monitor classes are excluded only in scopes other than All and WithGpu.
+        return scope == OfflinePackScope.WithGpu || !isDisplay;
     }
 
     public static Task<string> CreateOfflinePackAsync(string targetRoot,
@@ -468,8 +468,8 @@ public static class BackupService
 
     private static string Opacity(OfflinePackScope scope) => scope switch
     {
-        OfflinePackScope.NetworkAndSystem => "сеть и система, без графики",
-        OfflinePackScope.WithGraphics => "сеть и система + графика",
+        OfflinePackScope.NetSys => "сеть и система, без графики",
+        OfflinePackScope.WithGpu => "сеть и система + графика",
         _ => "все драйверы",
     };
 

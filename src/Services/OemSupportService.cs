@@ -61,7 +61,7 @@ public static class OemSupportService
         {
             OemVendor.Dell => Probe(OemTool.DellCommandUpdate, "Dell Command | Update",
                 Path.Combine(programFiles, "Dell", "CommandUpdate", "dcu-cli.exe")),
-            OemVendor.Hp => Probe(OemTool.HpImageAssistant, "HP Image Assistant",
+            OemVendor.Hp => Probe(OemTool.Hpia, "HP Image Assistant",
                 Path.Combine(programFiles, "HP", "HP Image Assistant", "HPImageAssistant.exe"),
                 Path.Combine(programFilesX86, "HP", "HP Image Assistant", "HPImageAssistant.exe")),
             OemVendor.Lenovo => Probe(OemTool.LenovoThinInstaller, "Lenovo ThinInstaller",

@@ -31,6 +31,18 @@ public enum OemTool
 
     /// <summary>ASUS Armoury Crate.</summary>
     AsusArmoury,
+
+    /// <summary>Lenovo ThinInstaller.</summary>
+    LenovoThinInstaller,
+
+    /// <summary>MyASUS.</summary>
+    AsusMyAsus,
+
+    /// <summary>MSI Center.</summary>
+    MsiCenter,
+
+    /// <summary>Acer Care Center.</summary>
+    AcerCareCenter,
 }
 
 /// <summary>
