@@ -9,10 +9,10 @@ public class OemToolServiceTests
         new(OemVendor.Dell, "Dell", "Latitude 5440", "ABC1234", "Dell Inc. 0XYZ", "Intel Iris Xe", "", tool);
 
     /// <summary>A Dell Command | Update stand-in: echoes its arguments and writes a report into -report=.</summary>
-    private static string DellStandIn()
+    private static string DellStandIn(int exitCode = 0)
     {
         var script = Path.Combine(Directory.CreateTempSubdirectory("brivavio-dcu-").FullName, "dcu-cli.exe");
-        File.WriteAllText(script, """
+        File.WriteAllText(script, $$"""
             #!/usr/bin/env bash
             echo "args: $*"
             for a in "$@"; do case "$a" in -report=*) dir="${a#-report=}";; esac; done
@@ -20,6 +20,7 @@ public class OemToolServiceTests
               printf '<updates><update><name>Intel Chipset Device Software</name><version>10.1.19444.8378</version><category>Chipset</category><packageID>6XF0T</packageID></update></updates>' > "$dir/DCUApplicableUpdates.xml"
             fi
             echo "Check for updates completed" >&2
+            exit {{exitCode}}
             """);
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return script;
@@ -39,8 +40,7 @@ public class OemToolServiceTests
         var update = Assert.Single(result.Updates!);
         Assert.Equal(new OemUpdateItem("Dell Command | Update", "Intel Chipset Device Software", "10.1.19444.8378",
             "Chipset", "6XF0T"), update);
-        Assert.Contains("Dell Command | Update", result.Summary);
-        Assert.Contains("1", result.Summary);
+        Assert.Equal("Dell Command | Update: выполнено (код 0), обновлений найдено: 1.", result.Summary);
     }
 
     [Fact]
@@ -52,6 +52,19 @@ public class OemToolServiceTests
 
         Assert.True(result.Ok, result.Summary);
         Assert.Contains("args: /applyUpdates -updateType=driver -reboot=disable", result.Lines);
+    }
+
+    [Theory]
+    [InlineData(1, true, "нужна перезагрузка (код 1)")]
+    [InlineData(2, false, "ошибка (код 2)")]
+    public async Task DellExitCodeIsToldInWords(int exitCode, bool ok, string words)
+    {
+        var tool = new OemToolInfo(OemTool.DellCommandUpdate, "Dell Command | Update", DellStandIn(exitCode));
+
+        var result = await OemToolService.RunScanAsync(Info(tool), default);
+
+        Assert.Equal(ok, result.Ok);
+        Assert.Contains(words, result.Summary);
     }
 
     [Fact]
