@@ -151,8 +151,8 @@ public partial class MainWindow : Window
                 OemUpdates.Add(item);
             OemUpdatesGrid.Visibility = OemUpdates.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             OemUpdateLinkButton.IsEnabled = OemUpdates.Count > 0;
-            OemUpdatesGrid.SelectionChanged += (_, _) =>
-                OemUpdateLinkButton.IsEnabled = OemUpdatesGrid.SelectedItem is OemUpdateItem;
+            OemUpdatesGrid.SelectionChanged -= OnOemUpdateSelectionChanged;
+            OemUpdatesGrid.SelectionChanged += OnOemUpdateSelectionChanged;
             if (OemUpdates.Count > 0)
                 LogHub.Write($"OEM: обновлений вендора в списке: {OemUpdates.Count}.");
         }
@@ -206,6 +206,9 @@ public partial class MainWindow : Window
             OemInstallButton.IsEnabled = CanInstallWithTool(_oemInfo?.InstalledTool);
         }
     }
+
+    private void OnOemUpdateSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) =>
+        OemUpdateLinkButton.IsEnabled = OemUpdatesGrid.SelectedItem is OemUpdateItem;
 
     private void OnOpenOemUpdateLink(object sender, RoutedEventArgs e)
     {

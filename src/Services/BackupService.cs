@@ -218,7 +218,7 @@ public static class BackupService
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            var proc = Process.Start(psi)!;
+            using var proc = Process.Start(psi)!;
             // Both output pipes are drained in the background while the loop below polls, so
             // pnputil does not stall on a full pipe.
             var outTask = proc.StandardOutput.ReadToEndAsync();
@@ -259,9 +259,9 @@ public static class BackupService
                     {
                         var name = Path.GetFileName(dir);
                         // A folder is removed if its name starts with the skipped package's
-                        // original INF base name, or equals its sanitized published name. A failed
-                        // delete is ignored and is not counted in removed.
-                        if (name.StartsWith(orig, StringComparison.OrdinalIgnoreCase)
+                        // original INF base name followed by a dot, or equals its sanitized
+                        // published name. A failed delete is ignored and is not counted in removed.
+                        if (name.StartsWith(orig + ".", StringComparison.OrdinalIgnoreCase)
                             || name.Equals(SanitizeName(p.PublishedName), StringComparison.OrdinalIgnoreCase))
                         {
                             try { Directory.Delete(dir, true); removed++; } catch { }
@@ -652,8 +652,10 @@ public static class BackupService
                 CreateNoWindow = true
             };
             using var p = Process.Start(psi)!;
+            // stderr is drained in the background, so a child that fills it does not block.
+            var errTask = p.StandardError.ReadToEndAsync();
             var stdout = p.StandardOutput.ReadToEnd();
-            var stderr = p.StandardError.ReadToEnd();
+            var stderr = errTask.GetAwaiter().GetResult();
             p.WaitForExit(180_000);
             var output = (stdout + "\n" + stderr).Trim();
             // Success means exit code 0 only. The output joins stdout and stderr, and if the

@@ -26,7 +26,9 @@ public static class DeviceInventory
             using (var searcher = new ManagementObjectSearcher(
                        "SELECT DeviceID, DriverVersion, DriverDate, DeviceClass, HardWareID FROM Win32_PnPSignedDriver"))
             {
-                foreach (var obj in searcher.Get())
+                using var driverRows = searcher.Get();
+                foreach (ManagementBaseObject obj in driverRows)
+                using (obj)
                 {
                     var id = Text(obj["DeviceID"]);
                     if (id.Length > 0)
@@ -37,7 +39,9 @@ public static class DeviceInventory
 
             using var entities = new ManagementObjectSearcher(
                 "SELECT DeviceID, Name, PNPClass, Manufacturer, Status, ConfigManagerErrorCode, HardwareID FROM Win32_PnPEntity");
-            foreach (var obj in entities.Get())
+            using var entityRows = entities.Get();
+            foreach (ManagementBaseObject obj in entityRows)
+            using (obj)
             {
                 var id = Text(obj["DeviceID"]);
                 drivers.TryGetValue(id, out var driver);

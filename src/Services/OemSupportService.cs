@@ -159,7 +159,9 @@ public static class OemSupportService
             using var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_VideoController");
             // Adapters come in WMI order; the first one that is not a basic, remote or mirror
             // driver is returned, or "" if none qualifies.
-            foreach (var obj in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementBaseObject obj in results)
+            using (obj)
             {
                 var name = Clean(obj["Name"] as string);
                 if (name.Length == 0) continue;
@@ -247,7 +249,9 @@ public static class OemSupportService
             // The class and property go straight into the query text; only the first non-empty
             // value over all instances is returned, and "" on failure.
             using var searcher = new ManagementObjectSearcher($"SELECT {property} FROM {wmiClass}");
-            foreach (var obj in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementBaseObject obj in results)
+            using (obj)
             {
                 var value = Clean(obj[property] as string);
                 if (value.Length > 0) return value;

@@ -61,6 +61,16 @@ public class BackupServiceTests
         Assert.Contains(Directory.GetFiles(_store, "*.inf", SearchOption.AllDirectories), f => Path.GetFileName(f) == "newdrv.inf");
         var packages = await BackupService.ListDriverPackagesAsync();
         Assert.Contains(packages, p => p.OriginalName == "newdrv.inf" && p.ClassName == "Media" && p.Provider == "Acme");
+
+        // A pnputil that fills its error pipe before it closes its output.
+        var noisy = Directory.CreateTempSubdirectory("brivavio-noisy-").FullName;
+        var script = Path.Combine(noisy, "pnputil.exe");
+        File.WriteAllText(script, "#!/bin/sh\nhead -c 1000000 /dev/zero | tr '\\0' x >&2\necho 'Пакет драйвера успешно добавлен'\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", noisy + ":" + path);
+        try { Assert.Equal("Готово", await BackupService.InstallInfAsync(inf).WaitAsync(TimeSpan.FromSeconds(30))); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [Fact]
