@@ -151,8 +151,6 @@ public partial class MainWindow : Window
                 OemUpdates.Add(item);
             OemUpdatesGrid.Visibility = OemUpdates.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             OemUpdateLinkButton.IsEnabled = OemUpdates.Count > 0;
-            OemUpdatesGrid.SelectionChanged -= OnOemUpdateSelectionChanged;
-            OemUpdatesGrid.SelectionChanged += OnOemUpdateSelectionChanged;
             if (OemUpdates.Count > 0)
                 LogHub.Write($"OEM: обновлений вендора в списке: {OemUpdates.Count}.");
         }
