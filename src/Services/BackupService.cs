@@ -209,7 +209,7 @@ public static class BackupService
             var kept = pkgs.Where(p => IncludePackage(p, opts.Scope)).ToList();
             var skipped = pkgs.Where(p => !IncludePackage(p, opts.Scope)).ToList();
             int expectedOut = kept.Count;
-            LogHub.Write($"Офлайн-пакет: пакетов к экспорту {expectedOut} из {pkgs.Count} (режим {Opacity(opts.Scope)}).");
+            LogHub.Write($"Офлайн-пакет: пакетов к экспорту {expectedOut} из {pkgs.Count} (режим {ScopeDescription(opts.Scope)}).");
 
             var psi = new ProcessStartInfo("pnputil.exe", $"/export-driver * \"{driversDir}\"")
             {
@@ -268,7 +268,7 @@ public static class BackupService
                         }
                     }
                 }
-                LogHub.Write($"Исключено пакетов: {removed} (режим {Opacity(opts.Scope)}).");
+                LogHub.Write($"Исключено пакетов: {removed} (режим {ScopeDescription(opts.Scope)}).");
             }
 
             // This count is taken after filtering, so it reflects what actually ships in the pack.
@@ -364,7 +364,7 @@ public static class BackupService
             "",
             "Зачем: быстро вернуть драйверы после переустановки Windows (особенно если нет сети).",
             "",
-            $"Пакетов драйверов: {exported} из {expected} ({Opacity(opts.Scope)}).",
+            $"Пакетов драйверов: {exported} из {expected} ({ScopeDescription(opts.Scope)}).",
             "",
             "Что внутри:",
             "  drivers\\            — драйверы (INF + SYS + CAT)",
@@ -466,7 +466,7 @@ public static class BackupService
         return clean.Length == 0 ? "package" : clean;
     }
 
-    private static string Opacity(OfflinePackScope scope) => scope switch
+    private static string ScopeDescription(OfflinePackScope scope) => scope switch
     {
         OfflinePackScope.NetSys => "сеть и система, без графики",
         OfflinePackScope.WithGpu => "сеть и система + графика",
