@@ -73,8 +73,8 @@ public static class OemReportParser
 
             // Duplicates are judged by title, version and ID, ignoring case. Category and source
             // take no part.
-            var key2 = $"{title}|{version}|{id}";
-            if (!seen.Add(key2)) continue;
+            var dedupKey = $"{title}|{version}|{id}";
+            if (!seen.Add(dedupKey)) continue;
             result.Add(new OemUpdateItem(source, title, version, category, id));
 
             // Output is capped at 100 items, and the rest of the document is not read.
