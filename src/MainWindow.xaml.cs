@@ -49,8 +49,7 @@ public partial class MainWindow : Window
             {
                 if (LogList == null)
                     return;
-                ObservableCollection<string> lines = LogHub.Lines;
-                LogList.ScrollIntoView(lines[lines.Count - 1]);
+                LogList.ScrollIntoView(LogHub.Lines[^1]);
             }));
         };
         // This work waits until the window is loaded, so busy text and log lines are visible. The
